@@ -48,7 +48,7 @@ namespace AmbientHumboldt
 
             try
             {
-                Saver.Run(test);
+                Run(test);
                 return 0;
             }
             catch (Exception ex)
@@ -57,6 +57,16 @@ namespace AmbientHumboldt
                 // Exit code 1 marks a failure whose details went to the log.
                 return 1;
             }
+        }
+
+        /// <summary>
+        /// Mono loads the types of a class's fields when it compiles a method that calls the class, so Main
+        /// reaches Saver, and with it the WebView2 assemblies, only through this method, after Resolve is hooked.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static void Run(bool test)
+        {
+            Saver.Run(test);
         }
 
         static System.Reflection.Assembly Resolve(object sender, ResolveEventArgs args)
