@@ -153,11 +153,7 @@ namespace AmbientHumboldt
                 web.SetVirtualHostNameToFolderMapping("ambient-humboldt.invalid", Path.Combine(dir, "web"),
                     CoreWebView2HostResourceAccessKind.Allow);
 
-                EventHandler<CoreWebView2NavigationCompletedEventArgs> navigated = delegate(object sender, CoreWebView2NavigationCompletedEventArgs e)
-                {
-                    Program.Log("screen " + index + " loaded: " + e.IsSuccess);
-                };
-                web.NavigationCompleted += navigated;
+                web.NavigationCompleted += (sender, e) => Program.Log("screen " + index + " loaded: " + e.IsSuccess);
                 // Each screen's seed is 7919 apart. With TickCount 50000, screens 0 to 2 get
                 // 50000, 57919 and 65838.
                 web.Navigate("https://ambient-humboldt.invalid/index.html?seed=" + (Environment.TickCount + index * 7919));
@@ -177,13 +173,11 @@ namespace AmbientHumboldt
             {
                 foreach (WebView2 view in views)
                 {
-                    string text = "test: ";
                     // ExecuteScriptAsync returns its result JSON-encoded, so the stringified
                     // object is logged as a quoted, escaped string.
-                    text += await view.CoreWebView2.ExecuteScriptAsync(
+                    Program.Log("test: " + await view.CoreWebView2.ExecuteScriptAsync(
                         "JSON.stringify((function(){var s=window.ambientHumboldt.stats();" +
-                        "return {frames:s.frames,fps:Math.round(s.fps),fish:s.fish,canvas:s.canvas};})())");
-                    Program.Log(text);
+                        "return {frames:s.frames,fps:Math.round(s.fps),fish:s.fish,canvas:s.canvas};})())"));
                 }
                 // The list stays empty when every screen's setup failed or is still pending.
                 if (views.Count == 0)
